@@ -49,7 +49,7 @@ namespace DriverAndServicesOut.Tests
             }
         }
 
-        /// <summary>A new empty folder under the temporary folder, its path in lower case.</summary>
+        /// <summary>A new empty folder under the temporary folder, named in lower case, as the program lowercases paths.</summary>
         public static string NewFolder()
         {
             string dir = Path.Combine(Path.GetTempPath(), "das-" + Guid.NewGuid().ToString("N"));
