@@ -924,8 +924,17 @@ namespace DriverAndServicesOut
             // WMI object path.
             string escapedname = servname.Replace("\\", "\\\\").Replace("'", "\\'");
             ManagementObject service = new ManagementObject("Win32_Service.Name='" + escapedname + "'");
-            // Get throws if WMI has no entry with that name, which ends the whole listing.
-            service.Get();
+            // Win32_Service holds no drivers: a name that it lacks is looked up as a driver. Get
+            // throws if neither class has it, which ends the whole listing.
+            try
+            {
+                service.Get();
+            }
+            catch (ManagementException)
+            {
+                service = new ManagementObject("Win32_SystemDriver.Name='" + escapedname + "'");
+                service.Get();
+            }
 
             switch (service["StartMode"].ToString())
             {

@@ -34,6 +34,8 @@ namespace System.ServiceProcess
     public class ServiceController
     {
         internal const string ServicesKey = "SYSTEM\\CurrentControlSet\\Services";
+        internal const ServiceType ServiceTypes = ServiceType.Win32OwnProcess | ServiceType.Win32ShareProcess;
+        internal const ServiceType DriverTypes = ServiceType.KernelDriver | ServiceType.FileSystemDriver | ServiceType.RecognizerDriver;
 
         public string ServiceName { get; private set; }
         public string DisplayName { get; private set; }
@@ -43,12 +45,12 @@ namespace System.ServiceProcess
 
         public static ServiceController[] GetServices()
         {
-            return Read(ServiceType.Win32OwnProcess | ServiceType.Win32ShareProcess);
+            return Read(ServiceTypes);
         }
 
         public static ServiceController[] GetDevices()
         {
-            return Read(ServiceType.KernelDriver | ServiceType.FileSystemDriver | ServiceType.RecognizerDriver);
+            return Read(DriverTypes);
         }
 
         /// <summary>The services whose Type has one of the given bits.</summary>
