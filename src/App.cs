@@ -988,15 +988,21 @@ namespace DriverAndServicesOut
 
                 foreach (Process s in SessionID)
                 {
-                    // MainModule throws for some processes. The first one that throws ends the
-                    // loop, and entries gathered so far are still returned.
-                    logList.Add(s.MainModule.FileName.Replace("\\??\\", "") + Environment.NewLine);
+                    // MainModule throws for some processes, such as elevated ones. Those are left
+                    // out, and the loop goes on with the next process.
+                    try
+                    {
+                        logList.Add(s.MainModule.FileName.Replace("\\??\\", "") + Environment.NewLine);
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
             }
             catch (Exception)
             {
                 //
-                // fails for certain processes 
+                // fails when the process list can't be read
                 //
             }
 
