@@ -31,8 +31,16 @@ namespace DriverAndServicesOut
 
             File.Create(logpath).Close();
 
-            Console.WindowHeight += 8;
-            Console.WindowWidth += 2;
+            // The window is only enlarged where it can be: not with output redirected, at its
+            // largest size, or in a terminal that can't be resized.
+            try
+            {
+                Console.WindowHeight += 8;
+                Console.WindowWidth += 2;
+            }
+            catch (Exception)
+            {
+            }
 
             Console.Title = "DaS 2.1 © 2014 Example Maker (Jane Doe)";
 

@@ -20,14 +20,17 @@ namespace DriverAndServicesOut.Tests
             public string Log;
         }
 
-        public static Result Run(string args, string registry = null, string input = "", string oldLog = null)
+        /// <param name="terminal">Run it in a terminal, under script(1), as a user does at a prompt.</param>
+        public static Result Run(string args, string registry = null, string input = "", string oldLog = null, bool terminal = false)
         {
             string dir = NewFolder();
             string logPath = Path.Combine(dir, "log.txt");
             if (oldLog != null) File.WriteAllText(logPath, oldLog);
 
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DaS_21.exe");
-            var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + args)
+            string command = "\"" + exe + "\" " + args;
+            var info = new ProcessStartInfo(terminal ? "script" : "mono",
+                                            terminal ? "-qec \"mono " + command.Replace("\"", "\\\"") + "\" /dev/null" : command)
             {
                 WorkingDirectory = dir,
                 UseShellExecute = false,
@@ -36,6 +39,7 @@ namespace DriverAndServicesOut.Tests
                 RedirectStandardError = true,
             };
             if (registry != null) info.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
+            if (terminal) info.EnvironmentVariables["TERM"] = "xterm";
 
             using (Process p = Process.Start(info))
             {

@@ -23,15 +23,16 @@ namespace DriverAndServicesOut.Tests
         }
 
         [Theory]
-        [InlineData("/list")]
-        [InlineData("/LIST")]
-        public void ListWritesBothWatchListsInOrder(string sw)
+        [InlineData("/list", false)]
+        [InlineData("/LIST", false)]
+        [InlineData("/list", true)]
+        public void ListWritesBothWatchListsInOrder(string sw, bool terminal)
         {
             Assert.Equal(Lines("All R0 are logged...", "",
                                "=== File System Driver Black List ===", "", "NetBIOS", "srv", "srv2", "",
                                "=== Kernel Driver Black List ===", "",
                                "atapi", "NDIS", "pci", "Tcpip", "volsnap", "AFD", "Beep", "netbt", "tdx", "tcpipreg", "Tcpip6"),
-                         Run(sw).Log);
+                         Run(sw, terminal: terminal).Log);
         }
 
         [Fact]
