@@ -783,12 +783,12 @@ namespace DriverAndServicesOut
                             result_path_name = result_path_name.Replace("\"", "");     // remove all double quotes
 
                             // Taken only when ".dll" is not at index 0 and some text follows it.
-                            // The path is then cut from just after the last space up to the end of
-                            // ".dll".
+                            // The path is then cut from just after the last space before ".dll" up
+                            // to the end of ".dll".
                             if (result_path_name.Contains(".dll"))
                             {
                                 intBefore = result_path_name.LastIndexOf(".dll");
-                                intAfter = result_path_name.LastIndexOf(" ");
+                                intAfter = result_path_name.LastIndexOf(" ", intBefore);
                                 lenthstring = result_path_name.Length - (intBefore + 4);
 
                                 if (intBefore > 0 & lenthstring > 0)
@@ -802,6 +802,7 @@ namespace DriverAndServicesOut
                                         displayname = displayname + " [x]";
                                     }
 
+                                    sk1.Close();
                                     return displayname;
                                 }
                             }
@@ -842,6 +843,7 @@ namespace DriverAndServicesOut
                             {
                                 if (File.Exists(result_path_name))
                                 {
+                                    sk1.Close();
                                     return result_path_name;
                                 }
                                 else
@@ -859,6 +861,8 @@ namespace DriverAndServicesOut
                 }
                 else
                 {
+                    sk1.Close();
+
                     // On 64-bit Windows a second guess under sysWOW64 is tried. Only the last
                     // guess carries " [x]" when neither file exists.
                     sIN = Environment.GetFolderPath(Environment.SpecialFolder.System) + "\\Drivers\\" + servname + ".sys";      // try to get ImagePath from Drivers Folder
@@ -868,7 +872,7 @@ namespace DriverAndServicesOut
                         if (Environment.Is64BitOperatingSystem)
                         {
                             sIN = "";
-                            sIN = Environment.GetFolderPath(Environment.SpecialFolder.System) + "\\sysWOW64\\Drivers\\" + servname + ".sys";   // try to get ImagePath from SysWow64 Drivers Folder
+                            sIN = Environment.GetFolderPath(Environment.SpecialFolder.Windows) + "\\sysWOW64\\Drivers\\" + servname + ".sys";   // try to get ImagePath from SysWow64 Drivers Folder
 
                             if (File.Exists(sIN) == false)
                             {

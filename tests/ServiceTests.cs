@@ -145,7 +145,7 @@ namespace DriverAndServicesOut.Tests
             Assert.DoesNotContain("[host]", log);
             Assert.Contains("[presentexe] - presentexe - " + exe + NL, log);
             Assert.Contains("[relative] - relative - " + Retried("relative") + NL, log);
-            Assert.Contains("[noimage] - noimage - " + System32 + "\\sysWOW64\\Drivers\\noimage.sys [x]" + NL, log);
+            Assert.Contains("[noimage] - noimage - " + Environment.GetFolderPath(Environment.SpecialFolder.Windows) + "\\sysWOW64\\Drivers\\noimage.sys [x]" + NL, log);
             Assert.Contains("[presentsys] - presentsys - " + sys + NL, log);
         }
     }
