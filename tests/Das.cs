@@ -28,9 +28,7 @@ namespace DriverAndServicesOut.Tests
             if (oldLog != null) File.WriteAllText(logPath, oldLog);
 
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DaS_21.exe");
-            string command = "\"" + exe + "\" " + args;
-            var info = new ProcessStartInfo(terminal ? "script" : "mono",
-                                            terminal ? "-qec \"mono " + command.Replace("\"", "\\\"") + "\" /dev/null" : command)
+            var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + args)
             {
                 WorkingDirectory = dir,
                 UseShellExecute = false,
@@ -39,7 +37,12 @@ namespace DriverAndServicesOut.Tests
                 RedirectStandardError = true,
             };
             if (registry != null) info.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
-            if (terminal) info.EnvironmentVariables["TERM"] = "xterm";
+            if (terminal)
+            {
+                info.Arguments = "-qec \"mono " + info.Arguments.Replace("\"", "\\\"") + "\" /dev/null";
+                info.FileName = "script";
+                info.EnvironmentVariables["TERM"] = "xterm";
+            }
 
             using (Process p = Process.Start(info))
             {
