@@ -737,8 +737,8 @@ namespace DriverAndServicesOut
         private string GetPathName(string servname)
         {
             string result_path_name = "";
-            string sIN = "";
-            string displayname = "";
+            string driverPath = "";
+            string dllPath = "";
 
             if (servname == "")
             {
@@ -746,20 +746,19 @@ namespace DriverAndServicesOut
             }
             else
             {
-                int lenthstring;
+                int lengthAfter;
                 int intBefore;
                 int intAfter;
                 // Uses the key set by the caller. A null rootKey makes the next line throw.
-                RegistryKey rk = rootKey;
-                RegistryKey sk1 = rk.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\" + servname);
+                RegistryKey serviceKey = rootKey.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\" + servname);
 
                 // Drivers often have no ImagePath value. The else branch then guesses the path
                 // from the standard driver folder.
-                bool cont_imagepath = sk1.GetValueNames().Contains("ImagePath");
+                bool cont_imagepath = serviceKey.GetValueNames().Contains("ImagePath");
 
                 if (cont_imagepath)
                 {
-                    result_path_name = (string)sk1.GetValue("ImagePath");
+                    result_path_name = (string)serviceKey.GetValue("ImagePath");
 
                     if (result_path_name != null)
                     {
@@ -789,21 +788,21 @@ namespace DriverAndServicesOut
                             {
                                 intBefore = result_path_name.LastIndexOf(".dll");
                                 intAfter = result_path_name.LastIndexOf(" ", intBefore);
-                                lenthstring = result_path_name.Length - (intBefore + 4);
+                                lengthAfter = result_path_name.Length - (intBefore + 4);
 
-                                if (intBefore > 0 & lenthstring > 0)
+                                if (intBefore > 0 & lengthAfter > 0)
                                 {
                                     intBefore = intBefore + 4;
                                     intAfter = intAfter + 1;
-                                    displayname = result_path_name.Substring(intAfter, intBefore - intAfter);
+                                    dllPath = result_path_name.Substring(intAfter, intBefore - intAfter);
 
-                                    if (File.Exists(displayname) == false)
+                                    if (File.Exists(dllPath) == false)
                                     {
-                                        displayname = displayname + " [x]";
+                                        dllPath = dllPath + " [x]";
                                     }
 
-                                    sk1.Close();
-                                    return displayname;
+                                    serviceKey.Close();
+                                    return dllPath;
                                 }
                             }
 
@@ -821,13 +820,13 @@ namespace DriverAndServicesOut
                             if (result_path_name.Contains(".exe"))
                             {
                                 intBefore = result_path_name.LastIndexOf(".exe");
-                                lenthstring = result_path_name.Length - (intBefore + 4);
+                                lengthAfter = result_path_name.Length - (intBefore + 4);
 
-                                if (intBefore > -1 & lenthstring > -1)
+                                if (intBefore > -1 & lengthAfter > -1)
                                 {
                                     intBefore = intBefore + 4;
 
-                                    result_path_name = result_path_name.Remove(intBefore, lenthstring);
+                                    result_path_name = result_path_name.Remove(intBefore, lengthAfter);
 
                                     if (File.Exists(result_path_name) == false)
                                     {
@@ -843,7 +842,7 @@ namespace DriverAndServicesOut
                             {
                                 if (File.Exists(result_path_name))
                                 {
-                                    sk1.Close();
+                                    serviceKey.Close();
                                     return result_path_name;
                                 }
                                 else
@@ -861,34 +860,33 @@ namespace DriverAndServicesOut
                 }
                 else
                 {
-                    sk1.Close();
+                    serviceKey.Close();
 
                     // On 64-bit Windows a second guess under sysWOW64 is tried. Only the last
                     // guess carries " [x]" when neither file exists.
-                    sIN = Environment.GetFolderPath(Environment.SpecialFolder.System) + "\\Drivers\\" + servname + ".sys";      // try to get ImagePath from Drivers Folder
+                    driverPath = Environment.GetFolderPath(Environment.SpecialFolder.System) + "\\Drivers\\" + servname + ".sys";      // try to get ImagePath from Drivers Folder
 
-                    if (File.Exists(sIN) == false)
+                    if (File.Exists(driverPath) == false)
                     {
                         if (Environment.Is64BitOperatingSystem)
                         {
-                            sIN = "";
-                            sIN = Environment.GetFolderPath(Environment.SpecialFolder.Windows) + "\\sysWOW64\\Drivers\\" + servname + ".sys";   // try to get ImagePath from SysWow64 Drivers Folder
+                            driverPath = Environment.GetFolderPath(Environment.SpecialFolder.Windows) + "\\sysWOW64\\Drivers\\" + servname + ".sys";   // try to get ImagePath from SysWow64 Drivers Folder
 
-                            if (File.Exists(sIN) == false)
+                            if (File.Exists(driverPath) == false)
                             {
-                                sIN = sIN + " [x]";
+                                driverPath = driverPath + " [x]";
                             }
-                            return sIN;
+                            return driverPath;
                         }
                         else
                         {
-                            sIN = sIN + " [x]";
+                            driverPath = driverPath + " [x]";
                         }
                     }
-                    return sIN;
+                    return driverPath;
                 }
-                sk1.Close();
-                rk.Close();
+                serviceKey.Close();
+                rootKey.Close();
             }
 
             return result_path_name;
