@@ -415,7 +415,6 @@ namespace DriverAndServicesOut
                     {
                         string servicename = service.ServiceName;
                         string servicedisplayname = service.DisplayName;
-                        string servicemachinename = service.MachineName;
                         string servicestatus = service.Status.ToString();
                         string servicetype = service.ServiceType.ToString();
 
@@ -458,7 +457,6 @@ namespace DriverAndServicesOut
                     {
                         string devicename = dev.ServiceName;
                         string devicedisplayname = dev.DisplayName;
-                        string devicemachinename = dev.MachineName;
                         string devicestatus = dev.Status.ToString();
                         string devicetype = dev.ServiceType.ToString();
 
@@ -494,7 +492,6 @@ namespace DriverAndServicesOut
                     {
                         string devicename = dev.ServiceName;
                         string devicedisplayname = dev.DisplayName;
-                        string devicemachinename = dev.MachineName;
                         string devicestatus = dev.Status.ToString();
                         string devicetype = dev.ServiceType.ToString();
 

@@ -39,7 +39,6 @@ namespace System.ServiceProcess
 
         public string ServiceName { get; private set; }
         public string DisplayName { get; private set; }
-        public string MachineName { get { return "."; } }
         public ServiceType ServiceType { get; private set; }
         public ServiceControllerStatus Status { get; private set; }
 
