@@ -982,7 +982,7 @@ namespace DriverAndServicesOut
             List<string> logList = new List<string>();
 
             Process[] processes;
-            Process[] SessionID;
+            Process[] sessionProcesses;
 
             try
             {
@@ -991,9 +991,9 @@ namespace DriverAndServicesOut
 
                 // Restricting to the current session leaves out service and other-session
                 // processes.
-                SessionID = processes.Where(c => c.SessionId == currentSessionID).ToArray();
+                sessionProcesses = processes.Where(c => c.SessionId == currentSessionID).ToArray();
 
-                foreach (Process s in SessionID)
+                foreach (Process s in sessionProcesses)
                 {
                     // MainModule throws for some processes, such as elevated ones. Those are left
                     // out, and the loop goes on with the next process.
