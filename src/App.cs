@@ -17,7 +17,7 @@ namespace DriverAndServicesOut
     class Program
     {
         private static StringBuilder log = new StringBuilder();
-        private static List<string> pl = new List<string>();
+        private static List<string> processList = new List<string>();
         /// <summary>
         /// The log path depends on the working directory, not on where the executable lives.
         /// </summary>
@@ -108,12 +108,12 @@ namespace DriverAndServicesOut
 
                     // Each process entry already ends with a newline, so the entries are appended
                     // without separators.
-                    pl.AddRange(GP.ShowRunningProcesses());
+                    processList.AddRange(GP.ShowRunningProcesses());
 
                     // Sorting the full paths groups processes by folder.
-                    pl.Sort();
+                    processList.Sort();
 
-                    foreach (string a in pl)
+                    foreach (string a in processList)
                     {
                         log.Append(a);
                     }
@@ -208,11 +208,11 @@ namespace DriverAndServicesOut
 
                     log.Append("*** Running processes ***").AppendLine().AppendLine();
 
-                    pl.AddRange(GP.ShowRunningProcesses());
+                    processList.AddRange(GP.ShowRunningProcesses());
 
-                    pl.Sort();
+                    processList.Sort();
 
-                    foreach (string a in pl)
+                    foreach (string a in processList)
                     {
                         log.Append(a);
                     }
@@ -240,11 +240,11 @@ namespace DriverAndServicesOut
 
                     log.Append("*** Running processes ***").AppendLine().AppendLine();
 
-                    pl.AddRange(GP.ShowRunningProcesses());
+                    processList.AddRange(GP.ShowRunningProcesses());
 
-                    pl.Sort();
+                    processList.Sort();
 
-                    foreach (string a in pl)
+                    foreach (string a in processList)
                     {
                         log.Append(a);
                     }
